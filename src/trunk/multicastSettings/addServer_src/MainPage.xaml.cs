@@ -2,9 +2,7 @@ using System;
 using System.Net;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using System.Threading;
 using System.Text;
 using System.IO;
@@ -103,6 +101,7 @@ namespace ConfigBackupRestore
                 date = (HttpWebRequest)WebRequest.Create(new Uri(_host+"/cgi-bin/stw.cgi"));
                 date.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
                 date.Method = "POST";
+                date.AllowReadStreamBuffering = true;
                 IAsyncResult asyncResult = date.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), date);
 
             }
@@ -279,7 +278,7 @@ namespace ConfigBackupRestore
                 resStream.Read(recvByte, 0, (int)response.ContentLength);
 
                 int index = 0;
-                while (recvByte[index] == 0) index++;
+                while (index < recvByte.Length && recvByte[index] == 0) index++;
 
                 byte[] bin_temp = new byte[recvByte.Length - index];
                 for (int i = 0; i < bin_temp.Length; i++)
