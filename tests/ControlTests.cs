@@ -153,11 +153,21 @@ public class ControlTests
     }
 
     [Fact]
-    public void RestoreWithNoCameraReportsTheErrorToThePage()
+    public void RestoreWithNoCameraEndsInFailure()
     {
         Click("http://127.0.0.1:" + FreePort() + "/", "RESTORE", TempFile([5]));
+        var said = new List<string>();
+        while (said.LastOrDefault() != "page: OnRestoreFailure()") said.Add(Next(20));
+        Assert.Equal([SendError, "page: OnRestoreFailure()"], said.TakeLast(2));
+    }
+
+    [Fact]
+    public void AnUnhandledErrorIsReportedToThePage()
+    {
+        using var camera = new Camera([1, 2, 3]);
+        Click(camera.Address, "BACKUP", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "out.bin"));
         string line;
-        do line = Next(20); while (line == SendError || line == "page: OnClickBackup()");
+        do line = Next(); while (!line.StartsWith("page: eval"));
         Assert.StartsWith("page: eval throw new Error(\"Unhandled Error in Silverlight 2 Application ", line);
     }
 }

@@ -184,6 +184,12 @@ namespace ConfigBackupRestore
                 request.DownloadStringAsync(new Uri(_host + "/cgi-bin/onvifconf"));
                 request.DownloadStringCompleted += ((s1, e1) =>
                 {
+                    if (e1.Error != null || e1.Cancelled)
+                    {
+                        MessageBox.Show(Strings.MESSAGEBOX_SENDREQUESTERROR);
+                        HtmlPage.Window.Invoke("OnRestoreFailure", "");
+                        return;
+                    }
                     string[] onvifset = ((string)e1.Result).Split('\n');
                     for (int i = 0; i < 6; i++)
                     {
