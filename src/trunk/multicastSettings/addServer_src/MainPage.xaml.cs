@@ -97,12 +97,12 @@ namespace ConfigBackupRestore
                 Maingrid.Width = 1280;
                 Maingrid.Height = 1024;
 
-                HttpWebRequest date;
-                date = (HttpWebRequest)WebRequest.Create(new Uri(_host+"/cgi-bin/stw.cgi"));
-                date.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
-                date.Method = "POST";
-                date.AllowReadStreamBuffering = true;
-                IAsyncResult asyncResult = date.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), date);
+                HttpWebRequest request;
+                request = (HttpWebRequest)WebRequest.Create(new Uri(_host+"/cgi-bin/stw.cgi"));
+                request.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
+                request.Method = "POST";
+                request.AllowReadStreamBuffering = true;
+                IAsyncResult asyncResult = request.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), request);
 
             }
         }
@@ -151,11 +151,11 @@ namespace ConfigBackupRestore
 
         void DoRestore()
         {
-            HttpWebRequest reststore;
-            reststore = (HttpWebRequest)WebRequest.Create(new Uri(_host + "/cgi-bin/stw.cgi"));
-            reststore.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
-            reststore.Method = "POST";
-            IAsyncResult asyncResult = reststore.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), reststore);
+            HttpWebRequest request;
+            request = (HttpWebRequest)WebRequest.Create(new Uri(_host + "/cgi-bin/stw.cgi"));
+            request.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
+            request.Method = "POST";
+            IAsyncResult asyncResult = request.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), request);
         
         }
 
@@ -241,8 +241,8 @@ namespace ConfigBackupRestore
 
         private void BeginRequestStreamCallback(IAsyncResult asyncResult)
         {
-            HttpWebRequest date = (HttpWebRequest)asyncResult.AsyncState;
-            Stream postData = date.EndGetRequestStream(asyncResult);
+            HttpWebRequest request = (HttpWebRequest)asyncResult.AsyncState;
+            Stream postData = request.EndGetRequestStream(asyncResult);
 
             if (_isRestore)
             {
@@ -256,7 +256,7 @@ namespace ConfigBackupRestore
             postData.Write(sendBinary, 0, sendBinary.Length);
             postData.Close();
 
-            date.BeginGetResponse(new AsyncCallback(BeginResponseCallback), date);
+            request.BeginGetResponse(new AsyncCallback(BeginResponseCallback), request);
         }
 
 
@@ -265,8 +265,8 @@ namespace ConfigBackupRestore
             try {
                 byte[] recvByte;
 
-                HttpWebRequest date = (HttpWebRequest)asyncResult.AsyncState;
-                WebResponse response = date.EndGetResponse(asyncResult);
+                HttpWebRequest request = (HttpWebRequest)asyncResult.AsyncState;
+                WebResponse response = request.EndGetResponse(asyncResult);
                 Stream resStream = response.GetResponseStream();
                 if (_isRestore)
                 {
