@@ -102,7 +102,7 @@ namespace ConfigBackupRestore
                 request.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
                 request.Method = "POST";
                 request.AllowReadStreamBuffering = true;
-                IAsyncResult asyncResult = request.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), request);
+                request.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), request);
 
             }
         }
@@ -155,7 +155,7 @@ namespace ConfigBackupRestore
             request = (HttpWebRequest)WebRequest.Create(new Uri(_host + "/cgi-bin/stw.cgi"));
             request.ContentType = "application/x-www-form-urlencoded; charset=utf-8";
             request.Method = "POST";
-            IAsyncResult asyncResult = request.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), request);
+            request.BeginGetRequestStream(new AsyncCallback(BeginRequestStreamCallback), request);
         
         }
 
@@ -190,7 +190,7 @@ namespace ConfigBackupRestore
                         HtmlPage.Window.Invoke("OnRestoreFailure", "");
                         return;
                     }
-                    string[] onvifset = ((string)e1.Result).Split('\n');
+                    string[] onvifset = e1.Result.Split('\n');
                     for (int i = 0; i < 6; i++)
                     {
                         System.Diagnostics.Debug.WriteLine(onvifset[i]);
