@@ -81,15 +81,15 @@ namespace ConfigBackupRestore
                 infoTxt.Visibility = Visibility.Visible;
                 infoTxt.Text = Strings.MSG_TIMEWAIT;
 
-                HtmlElement hp = HtmlPage.Document.GetElementById("ConfigBackupRestore");
-                hp.SetStyleAttribute("width", 1280.ToString() + "px");
-                hp.SetStyleAttribute("height", 1024.ToString() + "px");
+                HtmlElement element = HtmlPage.Document.GetElementById("ConfigBackupRestore");
+                element.SetStyleAttribute("width", 1280.ToString() + "px");
+                element.SetStyleAttribute("height", 1024.ToString() + "px");
 
-                hp = HtmlPage.Document.GetElementById("ConfigBackupRestoreLayer");
-                hp.SetStyleAttribute("width", 1280.ToString() + "px");
-                hp.SetStyleAttribute("height", 1024.ToString() + "px");
-                hp.SetStyleAttribute("left", (-230).ToString() + "px");
-                hp.SetStyleAttribute("top", (-140).ToString() + "px");
+                element = HtmlPage.Document.GetElementById("ConfigBackupRestoreLayer");
+                element.SetStyleAttribute("width", 1280.ToString() + "px");
+                element.SetStyleAttribute("height", 1024.ToString() + "px");
+                element.SetStyleAttribute("left", (-230).ToString() + "px");
+                element.SetStyleAttribute("top", (-140).ToString() + "px");
                 HtmlPage.Window.Invoke("SetBackup");
 
                 this.Width = 1280;
@@ -197,9 +197,9 @@ namespace ConfigBackupRestore
                         string[] item = onvifset[i].Split(':');
                         if (item[0] == "auth")
                         {
-                            char aa = item[1][1];
-                            System.Diagnostics.Debug.WriteLine("aa" + aa);
-                            if (aa == '0')
+                            char authValue = item[1][1];
+                            System.Diagnostics.Debug.WriteLine("auth" + authValue);
+                            if (authValue == '0')
                             {
                                 WebClient request2 = new WebClient();
                                 request2.DownloadStringAsync(new Uri(_host + "/cgi-bin/onvifconf?auth=1"));
@@ -316,24 +316,24 @@ namespace ConfigBackupRestore
             {
                 this.Dispatcher.BeginInvoke(delegate
                 {
-                    String se;
+                    String message;
 
                     if (_isRestore)
                     {
-                        se = Strings.MESSAGEBOX_SENDREQUESTERROR;
+                        message = Strings.MESSAGEBOX_SENDREQUESTERROR;
                     }
                     else if (e.Message == "CGIError")
                     {
-                        se = Strings.MESSAGEBOX_SAVEFAIL;
+                        message = Strings.MESSAGEBOX_SAVEFAIL;
                     }
                     else
                     {
-                        se = Strings.MESSAGEBOX_SENDREQUESTERROR;
+                        message = Strings.MESSAGEBOX_SENDREQUESTERROR;
                     }
 
-                    infoTxt.Text = se;
+                    infoTxt.Text = message;
 
-                    MessageBox.Show(se);
+                    MessageBox.Show(message);
                     HtmlPage.Window.Invoke("OnClickBackup");
                 });
             }
